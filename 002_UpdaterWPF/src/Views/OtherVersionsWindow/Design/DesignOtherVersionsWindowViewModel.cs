@@ -1,0 +1,9 @@
+namespace Updater.WPF.Views.OtherVersionsWindow.Design
+{
+    public class DesignOtherVersionsWindowViewModel : OtherVersionsWindowViewModel
+    {
+        public DesignOtherVersionsWindowViewModel()
+        {
+        }
+    }
+}

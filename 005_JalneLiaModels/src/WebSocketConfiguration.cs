@@ -1,0 +1,7 @@
+namespace JalneLia.Models
+{
+    public class WebSocketConfiguration
+    {
+        public string WebSocketUrl { get; set; }
+    }
+}
