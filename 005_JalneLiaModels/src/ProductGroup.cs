@@ -1,0 +1,10 @@
+namespace JalneLia.Models
+{
+    /// <summary>
+    /// The group a product is shown under.
+    /// </summary>
+    public class ProductGroup
+    {
+        public string Name { get; set; }
+    }
+}

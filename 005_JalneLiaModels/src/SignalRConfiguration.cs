@@ -1,0 +1,7 @@
+namespace JalneLia.Models
+{
+    public class SignalRConfiguration
+    {
+        public string SignalRUrl { get; set; }
+    }
+}
