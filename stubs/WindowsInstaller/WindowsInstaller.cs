@@ -24,7 +24,6 @@ namespace Microsoft.Deployment.WindowsInstaller
         public void Log(string msg)
         {
             Messages.Add(msg);
-            Console.WriteLine(msg);
         }
     }
 }
