@@ -6,6 +6,7 @@ using Xunit;
 
 namespace JalneLia.Tests
 {
+    [Collection("KeyStore")]
     public class NodeAccessTests
     {
         [Fact]
