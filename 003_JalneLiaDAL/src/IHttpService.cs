@@ -24,7 +24,7 @@ namespace JalneLia.DAL
         /// </summary>
         Task<object> DownloadFileAsync(
             IRemoteFile i_RemoteFile,
-            object i_UserData,
+            DownloadPacket i_UserData,
             DownloadProgressChangedEventHandler i_Progress = null,
             bool i_OnlyIfNewer = false,
             CancellationToken? i_Token = null);
@@ -33,10 +33,11 @@ namespace JalneLia.DAL
             IRemoteServer i_Server,
             string i_RemoteFullFilename,
             string i_LocalFullFilename,
-            object i_UserData,
+            DownloadPacket i_UserData,
             DownloadProgressChangedEventHandler i_Progress = null,
             bool i_OnlyIfNewer = false,
-            CancellationToken? i_Token = null);
+            CancellationToken? i_Token = null,
+            string i_OptionalQuery = null);
 
         Task<bool> RemoteFileExist(IRemoteServer i_Server, string i_RemoteFilename);
         bool RenameFile(IRemoteServer i_Server, string i_RemoteSourceFilename, string i_RemoteTargetFilename);
@@ -45,6 +46,6 @@ namespace JalneLia.DAL
         /// Lets callers skip network calls when the network appears down; "likely" means the answer
         /// is a hint, not a guarantee.
         /// </summary>
-        bool IsNetworkLikelyAvailable();
+        bool IsNetworkLikelyAvailable(string i_Url);
     }
 }

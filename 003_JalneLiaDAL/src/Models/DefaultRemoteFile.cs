@@ -13,6 +13,8 @@ namespace JalneLia.DAL.Models
 
         public IRemoteServer Server { get; set; }
         public string File { get; set; }
+        public string Query { get; set; }
+        public MultiBinaryManifest Manifest { get; set; }
 
         public string GetLocalFullFilename()
         {

@@ -17,6 +17,8 @@ namespace JalneLia.DAL.Models
 
         public long LastDownloadLengthRecorded { get; set; }
 
+        public int MultiFileManifestIndex { get; set; }
+
         public Timer DownloadTimer { get; set; }
 
         public DownloadPacket()
