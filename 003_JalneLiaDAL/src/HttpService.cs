@@ -295,7 +295,7 @@ namespace JalneLia.DAL
             };
 
             var uri = new Uri($"{i_Server.Server}/{i_RemoteFullFilename}");
-            web.UploadFileAsync(uri, "POST", i_ILocalFullFilename);
+            web.UploadFileAsync(uri, "POST", i_ILocalFullFilename, i_UserData);
             return tcs.Task;
         }
 
@@ -499,9 +499,9 @@ namespace JalneLia.DAL
 
             if (_webConfiguration.Username.IsNotNullOrEmpty())
             {
+                proxy.UseDefaultCredentials = false;
                 proxy.Credentials =
                     new NetworkCredential(_webConfiguration.Username, Encryption .Decrypt(_webConfiguration.Password));
-                proxy.UseDefaultCredentials = false;
             }
 
             Logger.Trace($"   Using configured proxy ({proxy.Address} - {_webConfiguration?.Username})");
