@@ -3,7 +3,7 @@ using JalneLia.Models.Interfaces;
 namespace JalneLia.Models
 {
     /// <summary>
-    /// A server given by URL or folder. Port -1 keeps the URL's own port.
+    /// A server given by URL or folder. Port -1 stands for the default port of the URL's scheme.
     /// </summary>
     public class DefaultRemoteServer : IRemoteServer
     {
