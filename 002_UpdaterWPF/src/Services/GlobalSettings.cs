@@ -1,13 +1,11 @@
 using Cannoli.UniversalSettings;
 using JalneLia.DAL.Helpers;
 using JalneLia.Models;
-using JalneLia.Models.AccessKeyLocker;
 using JalneLia.Models.Enums;
 using NLog;
 using System;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
-using JalneLia.Models.Extensions;
 using System.IO;
 using Updater.WPF.Core;
 

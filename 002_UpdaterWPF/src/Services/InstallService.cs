@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Cannoli;
-using Cannoli.Extensions;
 using Cannoli.UniversalSettings;
 using JalneLia.DAL.Helpers;
 using JalneLia.Models;

@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using Cannoli.UniversalSettings;
 using JalneLia.Models;
-using JalneLia.Models.Extensions;
 using Updater.WPF.Utilities;
 
 namespace Updater.WPF.Services

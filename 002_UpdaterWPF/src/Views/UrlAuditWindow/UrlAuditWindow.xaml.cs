@@ -16,6 +16,7 @@ namespace Updater.WPF.Views.UrlAuditWindow
         public UrlAuditWindow()
             : base(false)
         {
+            InitializeComponent();
         }
 
         #endregion Constructors

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Cannoli.v5_0.Base;
 using Cannoli.v5_0.Base.Views;
-using Updater.WPF.Views.AppInstallerWindow;
 
 namespace Updater.WPF.Views.VersionInfoWindow
 {
