@@ -1,0 +1,11 @@
+using Updater.WPF.Core;
+
+namespace Updater.WPF.Views.NewsView
+{
+    /// <summary>
+    /// The news panel's view model; NewsView creates it and binds nothing of it yet.
+    /// </summary>
+    public class NewsViewModel : ViewModelBase
+    {
+    }
+}
