@@ -21,16 +21,18 @@ namespace JalneLia.DAL.Services
         /// Fetches Server.Server + "/" + File + Query to LocalLocation. An http, https or ftp server is
         /// downloaded from through HttpService; any other server (a folder, a share or a file: URI, as for
         /// an offline catalog) is copied from, without the query, creating the target's folder. Returns
-        /// false, and logs, when anything fails.
+        /// false, and logs, when anything fails; a failed download leaves no (empty or partial) target behind.
         /// </summary>
         public async Task<bool> Copy(IRemoteFile i_File)
         {
+            var downloading = false;
             try
             {
                 var server = i_File.Server?.Server ?? string.Empty;
                 if (Uri.TryCreate(server, UriKind.Absolute, out var uri) &&
                     (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeFtp))
                 {
+                    downloading = true;
                     await _httpService.DownloadFileAsync(i_File, null);
                 }
                 else
@@ -50,6 +52,11 @@ namespace JalneLia.DAL.Services
             catch (Exception ex)
             {
                 Logger.Error(ex, $"  Could not fetch ({i_File.Server?.Server}/{i_File.File}) => {i_File.LocalLocation}");
+                if (downloading && File.Exists(i_File.LocalLocation))
+                {
+                    File.Delete(i_File.LocalLocation);
+                }
+
                 return false;
             }
         }
