@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using CatalogServer;
 using JalneLia.DAL;
 using JalneLia.DAL.LightDb;
 using JalneLia.DAL.Services;
@@ -12,19 +14,21 @@ namespace JalneLia.Tests
     public class UrlExtractionTests
     {
         [Fact]
-        public void ExtractUrls_ListsTheUrlsOfTheNodesTheKeysOpen_FromTheStoredCatalog()
+        public async Task ExtractUrls_ListsTheUrlsOfTheNodesTheKeysOpen_FromTheCatalogDatabase()
         {
-            var suite = Build.Node("Suite").With("ProductName", "Suite Pro").With("ForumUrl", "https://forum.example.test/suite?token=1");
-            var download = Build.Download("2.0", "https://Downloads.example.test/app/2.0/setup.exe?sig=abc");
-            download.Properties["LearnMoreUrl"] = new PropertyValue { Value = "https://learn.example.test/app" };
-            Build.Node("Suite.App", download).Under(suite).With("RemoteReleaseNotes", "See https://notes.example.test/app#v2, or http://127.0.0.1/local.");
-            var beta = Build.Node("Suite.Beta", Build.Download("3.0", "https://beta.example.test/setup.exe")).Under(suite);
-            beta.AccessKeys = new() { Encryption.Encrypt("BetaKey") };
-            Build.Node("Suite.Lan", Build.Download("1.0", @"\\server\share\setup.exe")).Under(suite);
+            var folder = Directory.CreateDirectory(Path.Combine(TestEnvironment.Root, "urls-" + Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(Path.Combine(folder, "catalog.json"), """
+                {"Products":[{"Name":"Suite","Properties":{"ProductName":"Suite Pro","ForumUrl":"https://forum.example.test/suite?token=1"},"Children":[
+                 {"Name":"Suite.App","Properties":{"RemoteReleaseNotes":"See https://notes.example.test/app#v2, or http://127.0.0.1/local."},
+                  "Downloads":[{"RemoteVersion":"2.0","RemoteLocation":"https://Downloads.example.test/app/setup.exe?sig=abc",
+                   "Properties":{"LearnMoreUrl":"https://learn.example.test/app"}}]},
+                 {"Name":"Suite.Beta","AccessKeys":["BetaKey"],"Downloads":[{"RemoteVersion":"3.0","RemoteLocation":"https://beta.example.test/setup.exe"}]},
+                 {"Name":"Suite.Lan","Downloads":[{"RemoteVersion":"1.0","RemoteLocation":"\\\\server\\share\\setup.exe"}]}]}]}
+                """);
+            await CatalogBuilder.BuildAsync(Path.Combine(folder, "catalog.json"), folder, "http://127.0.0.1:1/");
 
             var db = new LiteDbDataAccessLayer();
-            db.Initialize(Path.Combine(TestEnvironment.Root, "urls-" + Guid.NewGuid().ToString("N") + ".db"));
-            db.Create(suite);
+            db.Initialize(Directory.GetFiles(folder, "*.db").Single());
             using var updater = new Updater { Database = db };
 
             string[] Rows(AccessKeyLocker i_Keys) => UrlExtractionService.ExtractUrls(updater, i_Keys)
@@ -35,7 +39,7 @@ namespace JalneLia.Tests
                 "Suite Pro||ForumUrl|https://forum.example.test/suite|forum.example.test",
                 "Suite Pro||RemoteReleaseNotes|http://127.0.0.1/local|127.0.0.1",
                 "Suite Pro||RemoteReleaseNotes|https://notes.example.test/app|notes.example.test",
-                "Suite Pro|2.0|Download|https://Downloads.example.test/app/2.0/setup.exe|downloads.example.test",
+                "Suite Pro|2.0|Download|https://Downloads.example.test/app/setup.exe|downloads.example.test",
                 "Suite Pro|2.0|LearnMoreUrl|https://learn.example.test/app|learn.example.test",
             };
             Assert.Equal(open.OrderBy(i_X => i_X), Rows(new AccessKeyLocker(Array.Empty<string>())));
