@@ -754,7 +754,7 @@ namespace JalneLia.DAL
 
 
 
-            i_Package.UpdateStatus(ProductStates.Uninstalling); // switch our status to installing
+            i_Package.UpdateStatus(ProductStates.Installing); // switch our status to installing
             if (alternateInstall)
             {
                 PersonalInstallService.Install(i_Package, updateBinaryFilename, i_Package.DbNode.Name);

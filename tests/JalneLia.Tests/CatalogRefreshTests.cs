@@ -17,7 +17,7 @@ namespace JalneLia.Tests
     /// Refreshes through UpdaterDal (LightDbCatalogManager + LiteDbDataAccessLayer) from catalogs the stand-in catalog
     /// server builds. KeyA is in the key store while a test runs; KeyB and KeyC are not.
     /// </summary>
-    [Collection("KeyStore")]
+    [Collection("UserData")]
     public class CatalogRefreshTests
     {
         private static readonly string KeyA = "A-" + Guid.NewGuid(), KeyB = "B-" + Guid.NewGuid(), KeyC = "C-" + Guid.NewGuid();

@@ -9,7 +9,7 @@ using Xunit;
 namespace JalneLia.Tests
 {
     // Tests that read or write the process-wide "Catalog"/"UpdateFrequency" settings share this collection.
-    [Collection("CatalogSettings")]
+    [Collection("UserData")]
     public class CatalogSettingsTests
     {
         [Theory]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace JalneLia.Tests
 {
-    [Collection("KeyStore")]
+    [Collection("UserData")]
     public class CustomActionTests
     {
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace JalneLia.Tests
 {
-    [Collection("KeyStore")]
+    [Collection("UserData")]
     public class NodeAccessTests
     {
         [Fact]

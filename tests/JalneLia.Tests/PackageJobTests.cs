@@ -195,6 +195,7 @@ namespace JalneLia.Tests
             var package = Package();
             package.DownloadInfo.LocalRunCommand = installer + " ::hexinstaller:: ::target:: ::identifyingfile:: ::IdentifyingFile.Full::";
             package.DownloadInfo.Checksum = await CRCService.GetCRCAsync(installer);
+            var states = Track(package);
 
             await _dal.InstallUpdate(package, () => File.AppendAllTextAsync(_dir + "/order", "uninstall\n"), new TerminateWindow()).WaitAsync(Timeout);
 
@@ -202,6 +203,7 @@ namespace JalneLia.Tests
             Assert.EndsWith("\\Update.Installer.exe", args[1]);
             Assert.Equal(new[] { Local(package).UnixToWin(), "app.bin", App + "\\app.bin" }, args.Skip(2));
             Assert.Equal(new[] { "uninstall", "install" }, File.ReadAllLines(_dir + "/order"));
+            Assert.Equal(ProductStates.Installing, states[0]);
             Assert.True(package.IsInstalled); // detected again after the installer
         }
 

@@ -8,6 +8,7 @@ namespace JalneLia.Tests
 {
     // The settings store's rules that GlobalSettings, Install/UninstallService and UpdaterDal.GetSelectedCatalog rest on.
     // Its file lands in TestEnvironment's private XDG_DATA_HOME.
+    [Collection("UserData")]
     public class SettingsTests
     {
         private const string Section = "SettingsTests";
