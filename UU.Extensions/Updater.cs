@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using JalneLia.Models;
 
 namespace UU.Extensions
@@ -22,9 +21,7 @@ namespace UU.Extensions
 
         public static bool ContainsKey(string i_AccessKey)
         {
-            var encryptedKey = Encryption.Encrypt(i_AccessKey);
-            return System.IO.File.Exists(AccessKeyLocker.KeyStoreFile) &&
-                   System.IO.File.ReadAllLines(AccessKeyLocker.KeyStoreFile).Contains(encryptedKey);
+            return AccessKeyLocker.AccessKey.CanAccess(Encryption.Encrypt(i_AccessKey));
         }
 
         public static void AddKey(string i_AccessKey)

@@ -436,10 +436,16 @@ namespace JalneLia.DAL
                 {
                     if (i_Package.DownloadInfo.IsManifest)
                         foreach (var binary in i_Package.DownloadInfo.Manifest.Binaries)
+                        {
+                            Directory.CreateDirectory(Path.GetDirectoryName(binary.LocalLocation));
                             File.Copy(binary.RemoteLocation, binary.LocalLocation, true);
+                        }
                     else
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(remoteFileToBeDownloaded.LocalLocation));
                         File.Copy(i_Package.DownloadInfo.RemoteLocation, remoteFileToBeDownloaded.LocalLocation,
                             true);
+                    }
                 });
                 Logger.Trace("  Complete (" + i_Package.DownloadInfo.RemoteLocation + ")");
                 i_Package.UpdateStatus(i_CompletionState);

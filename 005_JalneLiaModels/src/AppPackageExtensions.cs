@@ -28,14 +28,7 @@ namespace JalneLia.Models
         /// </summary>
         public static string TryGetProperty(this AppPackage i_Package, string i_Key, string i_Default)
         {
-            if (i_Package.DbNode == null)
-            {
-                return i_Default;
-            }
-
-            return i_Package.DbNode.GetProperties(i_Package.DownloadInfo).TryGetValue(i_Key, out var value) && value?.Value != null
-                ? value.Value
-                : i_Default;
+            return i_Package.DbNode == null ? i_Default : i_Package.DbNode.GetProperty(i_Key, i_Package.DownloadInfo, i_Default);
         }
 
         /// <summary>

@@ -5,6 +5,5 @@ namespace JalneLia.Models
     /// </summary>
     public class ProductGroup
     {
-        public string Name { get; set; }
     }
 }

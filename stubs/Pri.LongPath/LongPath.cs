@@ -19,6 +19,7 @@ namespace Pri.LongPath
     public static class Directory
     {
         public static bool Exists(string path) => System.IO.Directory.Exists(path);
+        public static void CreateDirectory(string path) => System.IO.Directory.CreateDirectory(path);
         public static void Delete(string path, bool recursive) => System.IO.Directory.Delete(path, recursive);
     }
 

@@ -7,9 +7,7 @@ namespace Microsoft.Deployment.WindowsInstaller
 {
     public enum ActionResult
     {
-        Success,
-        UserExit,
-        Failure
+        Success
     }
 
     [AttributeUsage(AttributeTargets.Method)]

@@ -5,7 +5,7 @@ namespace JalneLia.DAL.Models
     /// <summary>
     /// The catalog location JSON, e.g.
     /// { "File": "UpdaterCatalog.20240131120000123.db", "Server": "https://host/catalog", "Query": "" }:
-    /// the database file to fetch and where from. Port -1 keeps the URL's own port.
+    /// the database file to fetch and where from. Port -1 stands for the default port of the URL's scheme.
     /// </summary>
     public class DefaultCatalogSettings : ICatalogSettings
     {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text.RegularExpressions;
 using JalneLia.DAL.Interfaces;
 using JalneLia.Models;

@@ -6,7 +6,7 @@ namespace JalneLia.Models.Enums
     public class UpdateFrequency
     {
         public static UpdateFrequency StableFrequency { get; } = new UpdateFrequency(0);
-        public static UpdateFrequency InsiderFastFrequency { get; } = new UpdateFrequency(1);
+        private static UpdateFrequency InsiderFastFrequency { get; } = new UpdateFrequency(1);
 
         private UpdateFrequency(int i_Ring)
         {

@@ -1,5 +1,3 @@
-using JalneLia.Models;
-
 namespace JalneLia.Models.Interfaces
 {
     /// <summary>
