@@ -5,48 +5,48 @@ using System.Resources;
 
 namespace Updater.WPF.Properties
 {
-    internal class Resources
+    public class Resources
     {
         private static ResourceManager _resourceManager;
 
-        internal static ResourceManager ResourceManager
+        public static ResourceManager ResourceManager
         {
             get { return _resourceManager ??= new ResourceManager("Updater.WPF.Properties.Resources", typeof(Resources).Assembly); }
         }
 
-        internal static CultureInfo Culture { get; set; }
+        public static CultureInfo Culture { get; set; }
 
         /// <summary>Refresh and try again.</summary>
-        internal static string InstallService_InstallPackage_Refresh_and_try_again => ResourceManager.GetString("InstallService_InstallPackage_Refresh_and_try_again", Culture);
+        public static string InstallService_InstallPackage_Refresh_and_try_again => ResourceManager.GetString("InstallService_InstallPackage_Refresh_and_try_again", Culture);
 
         /// <summary>INSTALLED DATE</summary>
-        internal static string VersionInfoWindowViewModel_Selected_INSTALLED_DATE => ResourceManager.GetString("VersionInfoWindowViewModel_Selected_INSTALLED_DATE", Culture);
+        public static string VersionInfoWindowViewModel_Selected_INSTALLED_DATE => ResourceManager.GetString("VersionInfoWindowViewModel_Selected_INSTALLED_DATE", Culture);
 
         /// <summary>RELEASE DATE</summary>
-        internal static string VersionInfo_ReleaseDate => ResourceManager.GetString("VersionInfo_ReleaseDate", Culture);
+        public static string VersionInfo_ReleaseDate => ResourceManager.GetString("VersionInfo_ReleaseDate", Culture);
 
         /// <summary>{0} unique domains</summary>
-        internal static string UrlAuditWindow_Summary_DomainsOnly => ResourceManager.GetString("UrlAuditWindow_Summary_DomainsOnly", Culture);
+        public static string UrlAuditWindow_Summary_DomainsOnly => ResourceManager.GetString("UrlAuditWindow_Summary_DomainsOnly", Culture);
 
         /// <summary>{0} URLs, {1} unique domains</summary>
-        internal static string UrlAuditWindow_Summary_Full => ResourceManager.GetString("UrlAuditWindow_Summary_Full", Culture);
+        public static string UrlAuditWindow_Summary_Full => ResourceManager.GetString("UrlAuditWindow_Summary_Full", Culture);
 
         /// <summary>Product</summary>
-        internal static string UrlAuditWindow_Header_Product => ResourceManager.GetString("UrlAuditWindow_Header_Product", Culture);
+        public static string UrlAuditWindow_Header_Product => ResourceManager.GetString("UrlAuditWindow_Header_Product", Culture);
 
         /// <summary>Version</summary>
-        internal static string UrlAuditWindow_Header_Version => ResourceManager.GetString("UrlAuditWindow_Header_Version", Culture);
+        public static string UrlAuditWindow_Header_Version => ResourceManager.GetString("UrlAuditWindow_Header_Version", Culture);
 
         /// <summary>Type</summary>
-        internal static string UrlAuditWindow_Header_Type => ResourceManager.GetString("UrlAuditWindow_Header_Type", Culture);
+        public static string UrlAuditWindow_Header_Type => ResourceManager.GetString("UrlAuditWindow_Header_Type", Culture);
 
         /// <summary>URL</summary>
-        internal static string UrlAuditWindow_Header_Url => ResourceManager.GetString("UrlAuditWindow_Header_Url", Culture);
+        public static string UrlAuditWindow_Header_Url => ResourceManager.GetString("UrlAuditWindow_Header_Url", Culture);
 
         /// <summary>Domain</summary>
-        internal static string UrlAuditWindow_Header_Domain => ResourceManager.GetString("UrlAuditWindow_Header_Domain", Culture);
+        public static string UrlAuditWindow_Header_Domain => ResourceManager.GetString("UrlAuditWindow_Header_Domain", Culture);
 
         /// <summary>CSV files (*.csv)|*.csv|All files (*.*)|*.*</summary>
-        internal static string UrlAuditWindow_CsvFileFilter => ResourceManager.GetString("UrlAuditWindow_CsvFileFilter", Culture);
+        public static string UrlAuditWindow_CsvFileFilter => ResourceManager.GetString("UrlAuditWindow_CsvFileFilter", Culture);
     }
 }
