@@ -1,4 +1,4 @@
-// Strongly typed access to Resources.resx, as Visual Studio's ResXFileCodeGenerator writes it (kept in
+// Strongly typed access to Resources.resx, as Visual Studio's PublicResXFileCodeGenerator writes it (kept in
 // source because the WPF markup compiler's temporary assembly does not see build-generated code).
 using System.Globalization;
 using System.Resources;
