@@ -40,8 +40,8 @@ namespace JalneLia.Models
             try
             {
                 DetectInstallation(i_Package, i_UpdateNode);
-                var downloads = i_UpdateNode.AccessibleDownloadInfos.Any() ? i_UpdateNode.AccessibleDownloadInfos : i_UpdateNode.DownloadInfos;
-                i_Package.UpdateStatus(i_UpdateNode.Name, downloads.ToList());
+                var downloads = i_UpdateNode.AccessibleDownloadInfos.ToList();
+                i_Package.UpdateStatus(i_UpdateNode.Name, downloads.Any() ? downloads : i_UpdateNode.DownloadInfos.ToList());
             }
             catch (Exception ex)
             {
