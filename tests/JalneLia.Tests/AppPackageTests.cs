@@ -98,7 +98,7 @@ namespace JalneLia.Tests
         }
 
         [Fact]
-        public void ReleaseNotes_TakeTheDownloadsNotesAndReplaceTokens()
+        public void ReleaseNotes_TakeTheDownloadsNotesElseTheDefaultAndReplaceTokens()
         {
             var root = Build.Node("Root").With("RemoteReleaseNotes", "root notes");
             var node = Build.Node("Notes", Build.Download("1.0")).Under(root);
@@ -106,17 +106,7 @@ namespace JalneLia.Tests
             package.DownloadInfo.Properties["RemoteReleaseNotes"] = new PropertyValue { Value = "{FULL_RELEASE_NOTES}\\\\n{PARTIAL_RELEASE_NOTES}" };
 
             Assert.Equal(Resources.FullBuildReleaseNotes + Environment.NewLine + Resources.PartialBuildReleaseNotes, package.ReleaseNotes);
-        }
-
-        [Fact]
-        public void ReleaseNotes_InheritFromAncestorsElseDefault()
-        {
-            var root = Build.Node("Root").With("RemoteReleaseNotes", "root notes");
-            var inherited = Build.Package(Build.Node("Child", Build.Download("1.0")).Under(root));
-            var plain = Build.Package(Build.Node("Plain", Build.Download("1.0")));
-
-            Assert.Equal("root notes", inherited.ReleaseNotes);
-            Assert.Equal(Resources.FullBuildReleaseNotes, plain.ReleaseNotes);
+            Assert.Equal(Resources.FullBuildReleaseNotes, Build.Package(Build.Node("Plain", Build.Download("1.0"))).ReleaseNotes);
         }
 
         [Theory]

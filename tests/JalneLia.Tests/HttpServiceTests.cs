@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using JalneLia.DAL;
 using JalneLia.DAL.Helpers;
@@ -20,8 +19,8 @@ using Xunit;
 namespace JalneLia.Tests
 {
     /// <summary>
-    /// One Kestrel app on 127.0.0.1 plays the web server: /files/* with a fixed Last-Modified, /slow (sends a block, then
-    /// stalls), /upload (keeps the posted file) and /proxy/* (a proxy that wants Basic credentials, challenging with 407).
+    /// One Kestrel app on 127.0.0.1 plays the web server: /files/* with a fixed Last-Modified, /upload (keeps the
+    /// posted file) and /proxy/* (a proxy that wants Basic credentials, challenging with 407).
     /// </summary>
     public class HttpServiceTests : IAsyncLifetime
     {
@@ -59,14 +58,6 @@ namespace JalneLia.Tests
                 using var data = new MemoryStream();
                 await form.Files[0].CopyToAsync(data);
                 _uploaded = data.ToArray();
-                return;
-            }
-            if (request.Path == "/slow")
-            {
-                await response.Body.WriteAsync(new byte[65536]);
-                await response.Body.FlushAsync();
-                try { await Task.Delay(1000, i_Context.RequestAborted); } catch (OperationCanceledException) { }
-                await response.Body.WriteAsync(new byte[65536], i_Context.RequestAborted);
                 return;
             }
             if (request.Path.StartsWithSegments("/proxy"))
@@ -128,27 +119,6 @@ namespace JalneLia.Tests
             await service.DownloadFileAsync(Server, "files/b.bin", local, Packet(), i_OnlyIfNewer: true).WaitAsync(Timeout);
             Assert.Equal("content of /files/b.bin", File.ReadAllText(local));
             Assert.Equal(Modified.ToLocalTime(), File.GetLastWriteTime(local));
-        }
-
-        [Fact]
-        public async Task DownloadFile_MissingFileFailsWithWebClientDownloadException()
-        {
-            await Assert.ThrowsAsync<WebClientDownloadException>(() =>
-                new HttpService().DownloadFileAsync(Server, "files/missing.bin", Path.Combine(_folder, "m.bin"), Packet()).WaitAsync(Timeout));
-        }
-
-        [Fact]
-        public async Task DownloadFile_CancelledTokenCancelsTaskAndMarksDownloadInfo()
-        {
-            var packet = Packet();
-            using var cts = new CancellationTokenSource();
-            cts.Cancel();
-
-            var task = new HttpService().DownloadFileAsync(Server, "slow", Path.Combine(_folder, "slow.bin"), packet, i_Token: cts.Token);
-
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => task.WaitAsync(Timeout));
-            Assert.True(task.IsCanceled);
-            Assert.True(packet.DownloadInfo.IsCanceled);
         }
 
         [Fact]

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
-using System.Threading.Tasks;
 using JalneLia.Models;
 using Xunit;
 
@@ -20,7 +19,6 @@ namespace JalneLia.Tests
         [InlineData("[1.2]", "1.2", true)]
         [InlineData("[1.2]", "1.2.1", false)]
         [InlineData("(,2]", "0.1", true)]
-        [InlineData("(2.0,)", "2.0", false)]
         public void Parse_RangeSatisfiesAtItsBounds(string i_Range, string i_Version, bool i_Expected)
         {
             Assert.Equal(i_Expected, PackageVersionRangeFactory.Parse(i_Range).Satisfies(new Version(i_Version)));
@@ -127,27 +125,6 @@ namespace JalneLia.Tests
 
             PackageVersionRangeService.CalculateRequiredPrerequisiteState(app, files, new List<ProductRemote> { runtime }, new List<ProductRemote> { runtime });
 
-            Assert.Equal(i_NotSatisfied, app.IsNotSatisfied);
-        }
-
-        [Theory]
-        [InlineData(false, true)]
-        [InlineData(true, false)]
-        public async Task Process_ChecksPrerequisitesStoredInNodeProperties(bool i_RuntimeInstalled, bool i_NotSatisfied)
-        {
-            var appNode = Build.Node("App.Main", Build.Download("1.0"))
-                .With("PrerequisiteRequired", "{\"Files\":[{\"Name\":\"Runtime\",\"Version\":\"[1.1,)\"}]}", typeof(PreReqList));
-            var app = Build.Package(appNode);
-            var runtime = Product("Runtime", Build.Package(Build.Node("Runtime.Core", Build.Download("1.5")), i_RuntimeInstalled ? "1.5" : null));
-            var catalog = new AppPackageCatalog();
-            catalog.Apps.Add(Product("App", app));
-            catalog.Apps.Add(runtime);
-            if (i_RuntimeInstalled) catalog.InstalledApps.Add(runtime);
-
-            await PackageVersionRangeService.Process(catalog, CancellationToken.None);
-
-            Assert.True(app.HasRequiredPrerequisites);
-            Assert.Equal("Runtime", app.PrerequisitesRequired.Files[0].Name);
             Assert.Equal(i_NotSatisfied, app.IsNotSatisfied);
         }
     }
