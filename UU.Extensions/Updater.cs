@@ -17,7 +17,7 @@ namespace UU.Extensions
         /// </summary>
         private const string UPDATER_PROCESS_NAME = "Updater.WPF";
 
-        private static readonly List<string> s_StoppedPrograms = new List<string>();
+        private static readonly List<string> _stoppedPrograms = new List<string>();
 
         public static bool ContainsKey(string i_AccessKey)
         {
@@ -41,9 +41,9 @@ namespace UU.Extensions
                 using (process)
                 {
                     var program = process.MainModule?.FileName;
-                    if (program != null && !s_StoppedPrograms.Contains(program))
+                    if (program != null && !_stoppedPrograms.Contains(program))
                     {
-                        s_StoppedPrograms.Add(program);
+                        _stoppedPrograms.Add(program);
                     }
 
                     process.Kill();
@@ -57,12 +57,12 @@ namespace UU.Extensions
         /// </summary>
         public static void Start(string i_Arguments)
         {
-            foreach (var program in s_StoppedPrograms)
+            foreach (var program in _stoppedPrograms)
             {
                 Process.Start(new ProcessStartInfo(program, i_Arguments ?? string.Empty) { UseShellExecute = false })?.Dispose();
             }
 
-            s_StoppedPrograms.Clear();
+            _stoppedPrograms.Clear();
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using NLog;
 
 namespace JalneLia.Models
 {
@@ -12,8 +11,6 @@ namespace JalneLia.Models
     /// </summary>
     public class AccessKeyLocker
     {
-        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-
         private readonly HashSet<string> _encryptedKeys;
 
         public AccessKeyLocker(IEnumerable<string> i_EncryptedKeys)
@@ -31,18 +28,7 @@ namespace JalneLia.Models
         /// </summary>
         public static AccessKeyLocker AccessKey
         {
-            get
-            {
-                try
-                {
-                    return new AccessKeyLocker(File.Exists(KeyStoreFile) ? File.ReadAllLines(KeyStoreFile) : Array.Empty<string>());
-                }
-                catch (Exception ex)
-                {
-                    Logger.Error(ex, "Could not read access keys (" + KeyStoreFile + ")");
-                    return new AccessKeyLocker(Array.Empty<string>());
-                }
-            }
+            get { return new AccessKeyLocker(File.Exists(KeyStoreFile) ? File.ReadAllLines(KeyStoreFile) : Array.Empty<string>()); }
         }
 
         public bool CanAccess(Node i_Node)

@@ -14,7 +14,7 @@ namespace JalneLia.Models
     /// <summary>
     /// Package helpers used by the data layer. Installation is detected from node properties:
     /// "IdentifyingFile" (file name in the install folder), the install folder from the registry
-    /// value "InstallSearchRegistryValue" (default "InstallPath") of "InstallSearchRegistryKey"
+    /// value "InstallPath" of "InstallSearchRegistryKey"
     /// (e.g. HKEY_LOCAL_MACHINE\SOFTWARE\Vendor\App; Windows only) or else from "InstallPath"
     /// (environment variables expanded), and "VersionLocation" (a VersionLocationTypes name,
     /// default File) for the version read from the identifying file.
@@ -146,7 +146,7 @@ namespace JalneLia.Models
             {
                 try
                 {
-                    var path = Registry.GetValue(registryKey, i_Node.GetProperty("InstallSearchRegistryValue", "InstallPath"), null) as string;
+                    var path = Registry.GetValue(registryKey, "InstallPath", null) as string;
                     if (path.IsNotNullOrEmpty())
                     {
                         return path;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using JalneLia.Models;
 using JalneLia.Models.Interfaces;
 using LiteDB;
@@ -16,12 +14,8 @@ namespace Models
     /// Version, dates and manifest are derived from the stored fields; the progress members are
     /// run-time only and never stored.
     /// </summary>
-    public class DownloadInfo : INotifyPropertyChanged
+    public class DownloadInfo
     {
-        private string _downloadRate;
-        private long _downloadBytesReceived;
-        private bool _isCanceled;
-
         public string DisplayName { get; set; }
         public string RemoteVersion { get; set; }
         public string RemoteDate { get; set; }
@@ -90,47 +84,13 @@ namespace Models
         }
 
         [JsonIgnore, BsonIgnore]
-        public string DownloadRate
-        {
-            get { return _downloadRate; }
-            set
-            {
-                if (value == _downloadRate) return;
-                _downloadRate = value;
-                OnPropertyChanged();
-            }
-        }
+        public string DownloadRate { get; set; }
 
         [JsonIgnore, BsonIgnore]
-        public long DownloadBytesReceived
-        {
-            get { return _downloadBytesReceived; }
-            set
-            {
-                if (value == _downloadBytesReceived) return;
-                _downloadBytesReceived = value;
-                OnPropertyChanged();
-            }
-        }
+        public long DownloadBytesReceived { get; set; }
 
         [JsonIgnore, BsonIgnore]
-        public bool IsCanceled
-        {
-            get { return _isCanceled; }
-            set
-            {
-                if (value == _isCanceled) return;
-                _isCanceled = value;
-                OnPropertyChanged();
-            }
-        }
-
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        protected virtual void OnPropertyChanged([CallerMemberName] string i_PropertyName = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(i_PropertyName));
-        }
+        public bool IsCanceled { get; set; }
 
         /// <summary>
         /// Links this download to the node whose MetaData holds it and copies in the properties it

@@ -143,8 +143,6 @@ namespace Interactivity
     {
         public string StateName { get; set; }
 
-        public bool UseTransitions { get; set; } = true;
-
         /// <summary>Switches the nearest element (from the trigger's element outwards) whose visual
         /// state groups declare StateName.</summary>
         internal override void Invoke(DependencyObject i_AssociatedObject, object i_Parameter)
@@ -153,7 +151,7 @@ namespace Interactivity
             {
                 if (element is FrameworkElement frameworkElement && DeclaresState(frameworkElement))
                 {
-                    VisualStateManager.GoToElementState(frameworkElement, StateName, UseTransitions);
+                    VisualStateManager.GoToElementState(frameworkElement, StateName, true);
                     return;
                 }
             }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using JalneLia.Models;
 using NLog;
 
@@ -15,8 +14,8 @@ namespace JalneLia.DAL.Services
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// Unpacks a .zip, or copies any other file under the package's IdentifyingFile name (else its
-        /// own), into the install folder: the node's "InstallPath" property with environment variables
+        /// Copies the file under the package's IdentifyingFile name (else its own) into the install
+        /// folder: the node's "InstallPath" property with environment variables
         /// expanded (where installation detection looks), else
         /// &lt;LocalApplicationData&gt;/Programs/&lt;node name&gt;. Existing files are overwritten, and
         /// InstallPath of the package is set to the folder.
@@ -30,15 +29,8 @@ namespace JalneLia.DAL.Services
             Directory.CreateDirectory(installPath);
             Logger.Debug($"  Personal install of ({i_BinaryFileName}) into ({installPath})");
 
-            if (Path.GetExtension(i_BinaryFileName).Equals(".zip", StringComparison.OrdinalIgnoreCase))
-            {
-                ZipFile.ExtractToDirectory(i_BinaryFileName, installPath, true);
-            }
-            else
-            {
-                var targetName = i_Package.IdentifyingFile.IsNotNullOrEmpty() ? i_Package.IdentifyingFile : Path.GetFileName(i_BinaryFileName);
-                File.Copy(i_BinaryFileName, Path.Combine(installPath, targetName), true);
-            }
+            var targetName = i_Package.IdentifyingFile.IsNotNullOrEmpty() ? i_Package.IdentifyingFile : Path.GetFileName(i_BinaryFileName);
+            File.Copy(i_BinaryFileName, Path.Combine(installPath, targetName), true);
 
             i_Package.InstallPath = installPath;
         }

@@ -11,7 +11,7 @@ namespace JalneLia.Models.Helpers
     /// </summary>
     public class GeoLocation
     {
-        private static readonly (string Continent, string Regions)[] s_Continents =
+        private static readonly (string Continent, string Regions)[] _continents =
         {
             ("Europe", "AD AL AT AX BA BE BG BY CH CY CZ DE DK EE ES FI FO FR GB GG GI GR HR HU IE IM IS IT JE LI LT LU LV MC MD ME MK MT NL NO PL PT RO RS RU SE SI SK SM UA VA XK"),
             ("Asia", "AE AF AM AZ BD BH BN BT CN GE HK ID IL IN IQ IR JO JP KG KH KP KR KW KZ LA LB LK MM MN MO MV MY NP OM PH PK PS QA SA SG SY TH TJ TL TM TR TW UZ VN YE"),
@@ -25,7 +25,7 @@ namespace JalneLia.Models.Helpers
 
         public GeoLocation(string i_RegionCode)
         {
-            Continent = s_Continents.FirstOrDefault(i_Entry => i_Entry.Regions.Split(' ')
+            Continent = _continents.FirstOrDefault(i_Entry => i_Entry.Regions.Split(' ')
                                                                       .Contains(i_RegionCode, StringComparer.OrdinalIgnoreCase))
                                     .Continent ?? "NorthAmerica";
         }
