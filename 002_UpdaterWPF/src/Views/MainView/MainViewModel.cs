@@ -49,8 +49,8 @@ namespace Updater.WPF.Views.MainView
         public RelayCommand ShowUrlAuditCommand { get; }
 
         /// <summary>
-        /// Downloads the package's download, then queues it for the install service; the catalog is
-        /// refreshed once the queue is drained.
+        /// Downloads the package's download, then queues it for the install service when the download left
+        /// it ReadyForInstall; the catalog is refreshed once the queue is drained.
         /// </summary>
         private async Task Install(AppPackage i_Package)
         {
@@ -61,6 +61,11 @@ namespace Updater.WPF.Views.MainView
             }
 
             await UpdateService.UpdaterDal.DownloadUpdate(i_Package, null, null, ProductStates.ReadyForInstall);
+            if (i_Package.State != ProductStates.ReadyForInstall)
+            {
+                return;
+            }
+
             InstallService.SchedulePackage(i_Package, () => Run(UpdateService.RefreshCatalog));
         }
 

@@ -126,8 +126,8 @@ namespace Updater.WPF.Views.OtherVersionsWindow
         private void DoShowOtherDownloadsCommand(AppPackage i_Obj)
         {
             Selected = i_Obj;
-            // This is true only when every download is a baseline. An empty list also gives true.
-            AreAllBaseline = !Selected.OtherDownloads.Any(x => !x.IsaBaseLine);
+            // This is true only when every download is a baseline. An empty or missing list also gives true.
+            AreAllBaseline = Selected.OtherDownloads?.Any(x => !x.IsaBaseLine) != true;
         }
 
         /// <summary>
