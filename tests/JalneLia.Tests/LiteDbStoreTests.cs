@@ -9,6 +9,9 @@ using Xunit;
 
 namespace JalneLia.Tests
 {
+    // LiteDB 5.0.21's shared BsonMapper can fail ("Collection was modified") when two threads first store
+    // the same type at once, so the tests that store catalogs run one at a time with the catalog refresh tests.
+    [Collection("UserData")]
     public class LiteDbStoreTests
     {
         public class Stamp : IDataModel { public int Id { get; set; } public Version Version { get; set; } }

@@ -11,6 +11,9 @@ using Xunit;
 
 namespace JalneLia.Tests
 {
+    // LiteDB 5.0.21's shared BsonMapper can fail ("Collection was modified") when two threads first store
+    // the same type at once, so the tests that store catalogs run one at a time with the catalog refresh tests.
+    [Collection("UserData")]
     public class UrlExtractionTests
     {
         [Fact]
