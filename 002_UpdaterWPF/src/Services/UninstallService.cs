@@ -25,8 +25,8 @@ namespace Updater.WPF.Services
         {
             try
             {
-                // First throws when the guid is not found; that is caught below and yields null.
-                var node = _updateService.UpdaterDal.CatalogManager.UpdateManger.FindByGuid(i_Package.DownloadInfo.ParentGuid).First();
+                // A guid no longer in the catalog gives no node, so the command saved at install time is used.
+                var node = _updateService.UpdaterDal.CatalogManager.UpdateManger.FindByGuid(i_Package.DownloadInfo.ParentGuid).FirstOrDefault();
 
                 var installedVersion =
                     node?.MetaData.DownloadInfos.FirstOrDefault(

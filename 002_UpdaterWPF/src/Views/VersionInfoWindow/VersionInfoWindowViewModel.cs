@@ -40,6 +40,7 @@ namespace Updater.WPF.Views.VersionInfoWindow
                     Logger.Error(string.Format("Could not determine downloadInfo size ({0})", e));
                 }
 
+                IsBuildDateVisible = false;
                 if (value.IsInstalled)
                 {
                     CurrentVersion = value.InstalledVersion;
@@ -54,7 +55,7 @@ namespace Updater.WPF.Views.VersionInfoWindow
                         // was replaced.
                         InstalledDate = dirCreateDate > fileCreateDate ? dirCreateDate : fileCreateDate;
                         // Set only when every file lookup succeeded; on failure the label falls
-                        // back to release date and the build date is left unchanged.
+                        // back to release date and the build date stays hidden.
                         IsBuildDateVisible = true;
                         InstalledOrReleaseDateLabel = Resources.VersionInfoWindowViewModel_Selected_INSTALLED_DATE;
                     }
