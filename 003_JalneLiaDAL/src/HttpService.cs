@@ -98,10 +98,12 @@ namespace JalneLia.DAL
                         // The rest of the queue is dropped so no further file starts after a
                         // cancel.
                         queue.Clear();
+                        web.Dispose();
                         tcs.SetCanceled();
                     }
                     else if (i_E.Error != null)
                     {
+                        web.Dispose();
                         tcs.SetException(new WebClientDownloadException(i_E.Error.GetBaseException()));
                     }
                     else
@@ -115,6 +117,7 @@ namespace JalneLia.DAL
                         }
                         else
                         {
+                            web.Dispose();
                             tcs.SetResult(i_E.UserState);
                         }
                     }
@@ -209,6 +212,7 @@ namespace JalneLia.DAL
 
             web.DownloadFileCompleted += (i_Sender, i_E) =>
             {
+                web.Dispose();
                 if (i_E.Cancelled)
                 {
                     if (i_E.UserState is DownloadPacket packet)
@@ -374,7 +378,7 @@ namespace JalneLia.DAL
             {
                 request.Method = "RENAME";
                 request.RenameTo = i_RemoteTargetFilename;
-                request.GetResponse();
+                request.GetResponse().Close();
             }
             catch
             {

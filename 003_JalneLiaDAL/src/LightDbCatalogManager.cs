@@ -148,6 +148,7 @@ namespace JalneLia.DAL
                     if (newestDbFile != null)
                     {
                         Logger.Warn($"  Download failed, falling back to existing local database: {newestDbFile.Name}");
+                        UpdateManger.Dispose();
                         UpdateManger = new Updater();
                         UpdateManger.Database = new TDatabasetype();
                         UpdateManger.Database.Initialize(new DefaultRemoteFile { File = newestDbFile.Name, LocalLocation = newestDbFile.FullName });

@@ -60,7 +60,8 @@ namespace JalneLia.DAL
             lock(_lock)
             {
                 // Replacing the database and clearing the cached nodes under the lock makes the
-                // next Nodes read reload from the new file.
+                // next Nodes read reload from the new file; the previous database is closed first.
+                Database?.Dispose();
                 Database = new T();
                 _nodes = null;
                 Logger.Trace("  Initalizing database (" + i_File.LocalLocation + ")");

@@ -241,7 +241,7 @@ namespace JalneLia.DAL
 
                                 if (node.AccessibleBaseline == null)
                                 {
-                                    Logger.Error("No valid baseline found for update (" + node.Name + ":" + node.AccessibleDownloadInfos.FirstOrDefault().RemoteVersion + ")");
+                                    Logger.Error("No valid baseline found for update (" + node.Name + ":" + node.AccessibleDownloadInfos.FirstOrDefault()?.RemoteVersion + ")");
                                 }
 
                                 // Side Affect: This updates our status post download
@@ -254,7 +254,7 @@ namespace JalneLia.DAL
                                         i_X.Version > activePackage.InstalledVersion && i_X.IsaBaseLine).Select(i_OtherDownload => NodeToDownloadInfo(node, i_OtherDownload, null)).ToList();
                                     activePackage.OtherDownloads.AddRange(node.AccessibleDownloadInfos.Where(i_X =>
                                         i_X.Version > activePackage.InstalledVersion &&
-                                        i_X.Version < node.AccessibleBaseline.Version).Select(i_OtherDownload => NodeToDownloadInfo(node, i_OtherDownload, null)));
+                                        i_X.Version < node.AccessibleBaseline?.Version).Select(i_OtherDownload => NodeToDownloadInfo(node, i_OtherDownload, null)));
                                     activePackage.OtherDownloads.AddRange(node.AccessibleDownloadInfos.Where(i_X =>
                                         i_X.Version < activePackage.InstalledVersion && i_X.IsaBaseLine).Select(i_OtherDownload => NodeToDownloadInfo(node, i_OtherDownload, null)));
                                     activePackage.OtherDownloads = activePackage.OtherDownloads.Distinct().ToList();
@@ -583,7 +583,7 @@ namespace JalneLia.DAL
             {
                 if (!i_UninstallCommand.IsNotNullOrEmpty()) return;
                 i_Package.UpdateStatus(ProductStates.Uninstalling);
-                var uninstallCommand = new Process
+                using var uninstallCommand = new Process
                 {
                     StartInfo =
                     {
@@ -728,7 +728,7 @@ namespace JalneLia.DAL
                 $"\"{i_Package.TryGetProperty("IdentifyingFile", "Unknown.exe")}\"",
                 RegexOptions.IgnoreCase);
             arguments = Regex.Replace(arguments, "::target::", updateBinaryFilename, RegexOptions.IgnoreCase);
-            arguments = arguments.Replace(filename, string.Empty);
+            arguments = Regex.Replace(arguments, Regex.Escape(filename), string.Empty, RegexOptions.IgnoreCase);
 
 
             var alternateInstall = Convert.ToBoolean(i_Package.TryGetProperty("AlternateInstall", "False"));
@@ -736,18 +736,18 @@ namespace JalneLia.DAL
             #region Pre-Install
             if (i_Package.DownloadInfo.Checksum != "NONE")
             {
-                if (await CRCService.GetCRCAsync(filename) != i_Package.DownloadInfo.Checksum)
+                if (await CRCService.GetCRCAsync(updateBinaryFilename) != i_Package.DownloadInfo.Checksum)
                 {
                     i_Package.ErrorStateMessage = Resources.UpdaterDal_DownloadFromWeb_Invalid_or_corrupt_installer__Refresh_and_try_again;
                     i_Package.UpdateStatus(ProductStates.Unknown);
-                    // Condition: The crc fails, we need to delete the installer
+                    // Condition: The crc fails, we need to delete the download
                     try
                     {
-                        File.Delete(filename);
+                        File.Delete(updateBinaryFilename);
                     }
                     catch (Exception ex)
                     {
-                        throw new Exception("Could not delete corrupt installer (" + filename + ")", ex);
+                        throw new Exception("Could not delete corrupt installer (" + updateBinaryFilename + ")", ex);
                     }
 
                     return;
@@ -860,12 +860,12 @@ namespace JalneLia.DAL
                             i_Package.RefreshInstalledStatus(i_Package.DbNode);
                             return;
                         }
-
-                        // Condition: dont install yet if the product is going to require a manual one
-                        if (!alternateInstall)
-                            //Result: We can now update with the new installer
-                            await StartProcess(i_Package, installProcess, i_Package.DbNode);
                     }
+
+                    // Condition: dont install yet if the product is going to require a manual one
+                    if (!alternateInstall)
+                        //Result: We can now update with the new installer, once every instance is closed
+                        await StartProcess(i_Package, installProcess, i_Package.DbNode);
                 }
                 else
                 {

@@ -30,10 +30,15 @@ namespace JalneLia.Tests
         private static readonly Lazy<Task<string>> Server = new(StartServer);
         private readonly string _dir = "/tmp/jljobs-" + Guid.NewGuid().ToString("N");
         private readonly UpdaterDal _dal = new(null, new WebConfiguration());
+        private readonly List<string> _downloads = new();
 
         public PackageJobTests() => Directory.CreateDirectory(App);
 
-        public void Dispose() => Directory.Delete(_dir, true);
+        public void Dispose()
+        {
+            Directory.Delete(_dir, true);
+            _downloads.ForEach(File.Delete);
+        }
 
         private string App => _dir + "/app";
 
@@ -97,6 +102,14 @@ namespace JalneLia.Tests
         }
 
         private static string Local(AppPackage i_Package) => i_Package.DownloadInfo.ToRemoteFile(i_Package.DbNode.Name).LocalLocation;
+
+        // InstallUpdate checks the download under its backslash name: on Linux a file of the working folder
+        private string Downloaded(AppPackage i_Package)
+        {
+            _downloads.Add(Local(i_Package).UnixToWin());
+            File.WriteAllText(_downloads[^1], "123456789"); // CRC-32 CBF43926
+            return _downloads[^1];
+        }
 
         private static List<ProductStates> Track(AppPackage i_Package)
         {
@@ -192,9 +205,10 @@ namespace JalneLia.Tests
         public async Task InstallUpdate_RunsTheInstallerWithTokensAfterTheUninstall()
         {
             var installer = Script("install.sh", $"echo install >> {_dir}/order; touch {App}/app.bin");
-            var package = Package();
-            package.DownloadInfo.LocalRunCommand = installer + " ::hexinstaller:: ::target:: ::identifyingfile:: ::IdentifyingFile.Full::";
-            package.DownloadInfo.Checksum = await CRCService.GetCRCAsync(installer);
+            var package = Package(Url, "CBF43926");
+            Downloaded(package);
+            // the program path in other letter case, as "Program Files" is written, is still cut from the arguments
+            package.DownloadInfo.LocalRunCommand = installer.Replace("install.sh", "Install.sh") + " ::hexinstaller:: ::target:: ::identifyingfile:: ::IdentifyingFile.Full::";
             var states = Track(package);
 
             await _dal.InstallUpdate(package, () => File.AppendAllTextAsync(_dir + "/order", "uninstall\n"), new TerminateWindow()).WaitAsync(Timeout);
@@ -218,12 +232,13 @@ namespace JalneLia.Tests
             package.DownloadInfo.LocalRunCommand = installer + " /S";
             if (i_Case == "noprocess") package.DbNode.Properties.Remove("IdentifyingFile");
             package.UpdateStatus(ProductStates.ReadyForInstall);
-            var uninstalled = false;
+            var (uninstalled, download) = (false, Downloaded(package));
 
             var failure = await Record.ExceptionAsync(() => _dal.InstallUpdate(package, () => Task.FromResult(uninstalled = true), new TerminateWindow()));
 
             Assert.Null(Args(installer));
-            Assert.Equal((i_Case == "noprocess", i_Case == "checksum", i_Case == "sanitizer"), (uninstalled, !File.Exists(installer), failure is IllegalCharacterException));
+            // a bad checksum deletes the download, not the installer that runs it
+            Assert.Equal((i_Case == "noprocess", i_Case == "checksum", i_Case == "sanitizer", true), (uninstalled, !File.Exists(download), failure is IllegalCharacterException, File.Exists(installer)));
             var message = i_Case == "checksum" ? Corrupt : i_Case == "noprocess" ? package.DisplayName + " cannot be installed because no process name was configured" : null;
             Assert.Equal(message, package.ErrorStateMessage);
             Assert.Equal(message == null ? ProductStates.ReadyForInstall : ProductStates.Unknown, package.State);
@@ -237,7 +252,8 @@ namespace JalneLia.Tests
             var name = "jl" + Guid.NewGuid().ToString("N")[..8];
             File.Copy("/bin/sleep", _dir + "/" + name);
             using var running = Process.Start(_dir + "/" + name, "300");
-            var installer = Script("install.sh");
+            using var second = Process.Start(_dir + "/" + name, "300");
+            var installer = Script("install.sh", $"echo run >> {_dir}/runs");
             var package = Package(Url, "NONE", "ProcessName", name, "AlwaysForceTerminateProcess", i_Cancel ? "false" : "true");
             package.DownloadInfo.LocalRunCommand = installer;
             var window = new TerminateWindow { WasCanceled = i_Cancel };
@@ -245,15 +261,16 @@ namespace JalneLia.Tests
             {
                 await _dal.InstallUpdate(package, null, window).WaitAsync(Timeout);
 
-                Assert.Equal(new[] { "Show", "Close" }, window.Calls);
-                Assert.Equal(running.Id, window.ProcessToTerminate.Id);
-                Assert.Equal(i_Cancel, Args(installer) == null);
-                Assert.Equal(i_Cancel, !running.HasExited);
+                Assert.Equal(i_Cancel ? 2 : 4, window.Calls.Count); // Show and Close for each instance asked
+                Assert.Contains(window.ProcessToTerminate.Id, new[] { running.Id, second.Id });
+                Assert.Equal(i_Cancel ? 0 : 1, File.Exists(_dir + "/runs") ? File.ReadAllLines(_dir + "/runs").Length : 0); // one install for all instances
+                Assert.Equal(i_Cancel, !running.HasExited || !second.HasExited);
                 Assert.Equal(ProductStates.InstallAvailable, package.State); // detected again, not left Uninstalling
             }
             finally
             {
                 if (!running.HasExited) running.Kill();
+                if (!second.HasExited) second.Kill();
             }
         }
 
