@@ -236,12 +236,8 @@ namespace JalneLia.Models
                 {
                     System.IO.Directory.CreateDirectory(Path.GetDirectoryName(i_TargetFile));
                 }
-                // File.Move throws if the target exists, so an existing target is deleted first.
-                if (System.IO.File.Exists(i_TargetFile))
-                {
-                    System.IO.File.Delete(i_TargetFile);
-                }
-                System.IO.File.Move(i_SourceFile, i_TargetFile);
+                // An existing target is overwritten by the move itself, so it stays when the move fails.
+                System.IO.File.Move(i_SourceFile, i_TargetFile, true);
             }
             catch (Exception i_Exception)
             {
@@ -295,7 +291,7 @@ namespace JalneLia.Models
 
         /// <summary>
         /// Fills only target properties that are still null from non-null source values of the same
-        /// name; a readable but not writable source property is skipped.
+        /// name; a target property that is not writable is skipped.
         /// </summary>
         public static void CopyPropertiesTo(this object fromObject, object toObject)
         {
@@ -304,7 +300,7 @@ namespace JalneLia.Models
             {
                 PropertyInfo propFrom = fromObject.GetType().GetProperty(propTo.Name);
                 // We check if the object has the property we want. if not, it just move one, so it's safe
-                if (propFrom != null && propFrom.CanWrite)
+                if (propFrom != null && propTo.CanWrite)
                 {
                     if (propFrom.GetValue(fromObject, null) != null)
                     {
@@ -393,7 +389,11 @@ namespace JalneLia.Models
                 } // If we find a white space outside of a quoted string, add param
                 else if (char.IsWhiteSpace(curChar) && quoteUsed == null)
                 {
-                    result.Add(new string(builder.ToArray()));
+                    // Leading or repeated whitespace leaves the builder empty; no empty argument is added.
+                    if (builder.Count > 0)
+                    {
+                        result.Add(new string(builder.ToArray()));
+                    }
                     builder.Clear();
 
                     prevChar = curChar;

@@ -263,6 +263,10 @@ namespace JalneLia.Models
             // The package lists are rebuilt on every read, so bindings refresh only when this
             // event is raised after package state changes.
             OnPropertyChanged(nameof(ActivePackages));
+            OnPropertyChanged(nameof(InstalledPackages));
+            OnPropertyChanged(nameof(OtherVersionPackages));
+            OnPropertyChanged(nameof(LatestPackage));
+            OnPropertyChanged(nameof(DisplayPackage));
         }
 
         /// <summary>

@@ -26,8 +26,7 @@ namespace JalneLia.Models
 
         {
             var l_StringBuilder = new StringBuilder();
-            // The label says BaseLineVersion but the value printed is BaseLineInfoFilename.
-            l_StringBuilder.AppendLine($"{d.ToSpaces(1)}BaseLineVersion : {BaseLineInfoFilename}");
+            l_StringBuilder.AppendLine($"{d.ToSpaces(1)}BaseLineVersion : {BaseLineVersion}");
             foreach (var l_Update in Update)
             {
                 l_StringBuilder.AppendLine($"{d.ToSpaces(1)}{l_Update.ToString(d+1)}");

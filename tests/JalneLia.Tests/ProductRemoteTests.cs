@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using JalneLia.Models;
@@ -71,6 +72,18 @@ namespace JalneLia.Tests
             product.Packages.Add(Build.Package(Build.Node("Old"), "1.0"));
             product.Packages.Add(Build.Package(Build.Node("Newer"), "2.0"));
             Assert.Equal("Newer", product.DisplayPackage.Identity);
+        }
+
+        [Fact]
+        public void RaisePackageCollectionsPropertyChangedEvent_NotifiesEveryPackageView()
+        {
+            var product = new ProductRemote();
+            var raised = new List<string>();
+            product.PropertyChanged += (i_Sender, i_Args) => raised.Add(i_Args.PropertyName);
+
+            product.RaisePackageCollectionsPropertyChangedEvent();
+
+            Assert.Equal(new[] { "ActivePackages", "InstalledPackages", "OtherVersionPackages", "LatestPackage", "DisplayPackage" }, raised);
         }
 
         [Fact]

@@ -45,6 +45,7 @@ namespace JalneLia.Tests
         [InlineData("'say \"hi\" now' x", "'say \"hi\" now'|x")]
         [InlineData("\"a \"\"b\"\" c\" d", "\"a \"b\" c\"|d")]
         [InlineData("", "")]
+        [InlineData("  a.exe  /q", "a.exe|/q")]
         public void SplitArguments_KeepsQuotedSectionsTogether(string i_CommandLine, string i_Expected)
         {
             Assert.Equal(i_Expected, string.Join("|", i_CommandLine.SplitArguments()));
@@ -108,6 +109,30 @@ namespace JalneLia.Tests
             var error = Assert.Throws<Exception>(() => Path.Combine(dir, "gone").MoveFileTo(target));
             Assert.Contains(target, error.Message);
             Assert.IsType<FileNotFoundException>(error.InnerException);
+        }
+
+        private class CopySource
+        {
+            public string Name { get; set; } = "source";
+            public string Kept { get; set; } = "source";
+            public string Fixed { get; set; } = "source";
+        }
+
+        private class CopyTarget
+        {
+            public string Name { get; set; }
+            public string Kept { get; set; } = "kept";
+            public string Fixed => null;
+        }
+
+        [Fact]
+        public void CopyPropertiesTo_FillsOnlyNullWritableTargetProperties()
+        {
+            var target = new CopyTarget();
+
+            new CopySource().CopyPropertiesTo(target);
+
+            Assert.Equal(("source", "kept", null), (target.Name, target.Kept, target.Fixed));
         }
 
         [Theory]
