@@ -2,6 +2,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Linq.Expressions;
 using JalneLia.Models;
 using JalneLia.Models.Interfaces;
@@ -92,7 +93,7 @@ namespace JalneLia.DAL.LightDb {
         public IEnumerable<T> Read<T>(Expression<Func<T, bool>> i_Predicate) where T : IDataModel {
             lock(_lock) {
                 return _liteDatabase.GetCollection<T>(typeof(T).Name)
-                                    .Find(i_Predicate);
+                                    .Find(i_Predicate).ToList();
             }
         }
 
