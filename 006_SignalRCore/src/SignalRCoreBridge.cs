@@ -123,12 +123,13 @@ namespace SignalRCore
             {
                 MessageReceivedAction?.Invoke(i_Message);
             });
-            // Each close logs, reports disconnected, then retries every five seconds until
-            // connected or the token is cancelled.
+            // Each close logs, reports disconnected, disposes the closed connection, then retries
+            // every five seconds until connected or the token is cancelled.
             connection.Closed += async i_Ex =>
             {
                 Logger.Error(i_Ex, "SignalR closing");
                 IsConnected = false;
+                await connection.DisposeAsync();
                 await InitializeSignalR(_signalRConfiguration,i_UserId, i_Token);
             };
             return connection;
