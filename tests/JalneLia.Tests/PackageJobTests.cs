@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using JalneLia.DAL;
 using JalneLia.DAL.Helpers;
 using JalneLia.DAL.Interfaces;
-using JalneLia.DAL.Services;
 using JalneLia.Models;
 using JalneLia.Models.Properties;
 using Microsoft.AspNetCore.Builder;
