@@ -249,9 +249,9 @@ namespace JalneLia.Models
                 }
                 if (DownloadInfo.RemoteLocation.IsUrl())
                 {
-                  var localFile = DownloadInfo.ToRemoteFile(i_UpdateNodeName).CheckIsInCache(DownloadInfo);
+                  var isInCache = DownloadInfo.ToRemoteFile(i_UpdateNodeName).CheckIsInCache(DownloadInfo);
                   // In this branch a cached URL download counts as ready only when online.
-                  if (localFile && !i_IsOffline)
+                  if (isInCache && !i_IsOffline)
                   {
                     State = ProductStates.ReadyForInstall;
                   }
@@ -291,8 +291,8 @@ namespace JalneLia.Models
             }
             if (latestDownloadInfo != null && latestDownloadInfo.RemoteLocation.IsUrl())
             {
-              var localFile = latestDownloadInfo.ToRemoteFile(i_UpdateNodeName).CheckIsInCache(latestDownloadInfo);
-              if (localFile)
+              var isInCache = latestDownloadInfo.ToRemoteFile(i_UpdateNodeName).CheckIsInCache(latestDownloadInfo);
+              if (isInCache)
               {
                 State = ProductStates.ReadyForInstall;
               }

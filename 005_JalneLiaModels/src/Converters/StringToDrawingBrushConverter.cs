@@ -30,8 +30,8 @@ namespace JalneLia.Models.Converters
                 {
                     return _cache[xaml];
                 }
-                var result = (DrawingBrush)XamlReader.Parse((string)value);
-                _cache.Add((string)value, result);
+                var result = (DrawingBrush)XamlReader.Parse(xaml);
+                _cache.Add(xaml, result);
                 return result;
             }
             catch
