@@ -133,20 +133,20 @@ namespace JalneLia.DAL
                         i_UserData);
                 }
 
-                foreach (var binare in i_RemoteFile.Manifest.Binaries)
+                foreach (var binary in i_RemoteFile.Manifest.Binaries)
                 {
                     // A null RemoteLocation becomes an empty string, which makes the Uri
                     // constructor throw before anything is queued.
-                    var uri = new Uri(binare.RemoteLocation ?? "");
+                    var uri = new Uri(binary.RemoteLocation ?? "");
                     // Every local target must sit inside the download cache directory, or
                     // validation rejects it.
-                    PathValidator.ValidatePathWithinDirectory(binare.LocalLocation, ClrExtensions.DownloadCacheLocation ?? ClrExtensions.DefaultDownloadCacheLocation);
-                    if (!Directory.Exists(Path.GetDirectoryName(binare.LocalLocation)))
+                    PathValidator.ValidatePathWithinDirectory(binary.LocalLocation, ClrExtensions.DownloadCacheLocation ?? ClrExtensions.DefaultDownloadCacheLocation);
+                    if (!Directory.Exists(Path.GetDirectoryName(binary.LocalLocation)))
                     {
-                        Directory.CreateDirectory(Path.GetDirectoryName(binare.LocalLocation));
+                        Directory.CreateDirectory(Path.GetDirectoryName(binary.LocalLocation));
                     }
 
-                    queue.Enqueue(new Tuple<Uri, string>(uri, binare.LocalLocation));
+                    queue.Enqueue(new Tuple<Uri, string>(uri, binary.LocalLocation));
                 }
 
                 // All entries are validated and queued before the first download starts. An empty
@@ -267,7 +267,7 @@ namespace JalneLia.DAL
         /// Uploads a local file with POST, without a proxy or cancellation. The client is disposed
         /// after completion, and errors pass through unwrapped.
         /// </summary>
-        public Task<object> UploadFileAsync(IRemoteServer i_Server, string i_RemoteFullFilename, string i_ILocalFullFilename, object i_UserData, UploadProgressChangedEventHandler i_Progress = null)
+        public Task<object> UploadFileAsync(IRemoteServer i_Server, string i_RemoteFullFilename, string i_LocalFullFilename, object i_UserData, UploadProgressChangedEventHandler i_Progress = null)
         {
             var web = new WebClient
             {
@@ -299,7 +299,7 @@ namespace JalneLia.DAL
             };
 
             var uri = new Uri($"{i_Server.Server}/{i_RemoteFullFilename}");
-            web.UploadFileAsync(uri, "POST", i_ILocalFullFilename, i_UserData);
+            web.UploadFileAsync(uri, "POST", i_LocalFullFilename, i_UserData);
             return tcs.Task;
         }
 
@@ -415,9 +415,9 @@ namespace JalneLia.DAL
             return null;
         }
 
-        public async Task<long> GetFileSize(IRemoteFile i_RemoteFilename)
+        public async Task<long> GetFileSize(IRemoteFile i_RemoteFile)
         {
-            return await GetFileSize(i_RemoteFilename.Server, i_RemoteFilename.File);
+            return await GetFileSize(i_RemoteFile.Server, i_RemoteFile.File);
         }
 
         /// <summary>
@@ -505,7 +505,7 @@ namespace JalneLia.DAL
             {
                 proxy.UseDefaultCredentials = false;
                 proxy.Credentials =
-                    new NetworkCredential(_webConfiguration.Username, Encryption .Decrypt(_webConfiguration.Password));
+                    new NetworkCredential(_webConfiguration.Username, Encryption.Decrypt(_webConfiguration.Password));
             }
 
             Logger.Trace($"   Using configured proxy ({proxy.Address} - {_webConfiguration?.Username})");

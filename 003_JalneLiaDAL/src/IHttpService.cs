@@ -14,7 +14,7 @@ namespace JalneLia.DAL
         Task<object> UploadFileAsync(
             IRemoteServer i_Server,
             string i_RemoteFullFilename,
-            string i_ILocalFullFilename,
+            string i_LocalFullFilename,
             object i_UserData,
             UploadProgressChangedEventHandler i_Progress = null);
 

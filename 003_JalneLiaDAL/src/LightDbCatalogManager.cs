@@ -28,8 +28,7 @@ namespace JalneLia.DAL
         public DateTime? GetCatalogTimestamp(Catalogs i_Catalog, string i_ServerPath, string i_CatalogName = "UpdaterCatalog")
         {
             var filename = i_ServerPath + @"\" + i_Catalog.ToCatalogLabel() + i_CatalogName;
-            var timestamp = ExtractTimestamp(filename);
-            return timestamp;
+            return ExtractTimestamp(filename);
         }
 
         /// <summary>
@@ -50,12 +49,12 @@ namespace JalneLia.DAL
                     throw new Exception($"Catalog file ({i_CatalogFilename}) missing or does not exist!");
                 }
 
-                var tmp = JsonService.Deserialize<DefaultCatalogSettings>(i_CatalogFilename);
-                var name = tmp.File.Split(".".ToCharArray());
+                var catalogSettings = JsonService.Deserialize<DefaultCatalogSettings>(i_CatalogFilename);
+                var nameParts = catalogSettings.File.Split(".".ToCharArray());
                 // A File value with two or four parts falls through to return null, not an error.
-                if (name.Length == 3)
+                if (nameParts.Length == 3)
                 {
-                    return DateTime.ParseExact(name[1], "yyyyMMddHHmmssfff", null);
+                    return DateTime.ParseExact(nameParts[1], "yyyyMMddHHmmssfff", null);
                 }
 
                 //don't throw an exception. In some case an empty local catalog file exists for cold restarts
@@ -135,13 +134,13 @@ namespace JalneLia.DAL
             var error = false;
             if (UpdateManger.Database == null)
             {
-                var path1 = Path.GetDirectoryName("updates.db".ToUserDataFilename());
+                var databaseFolder = Path.GetDirectoryName("updates.db".ToUserDataFilename());
 
-                if (Directory.Exists(path1))
+                if (Directory.Exists(databaseFolder))
                 {
                     // The newest file is chosen by last write time, not by the timestamp in its
                     // name.
-                    var newestDbFile = new DirectoryInfo(path1)
+                    var newestDbFile = new DirectoryInfo(databaseFolder)
                         .GetFiles("*.db")
                         .OrderByDescending(f => f.LastWriteTime)
                         .FirstOrDefault();
@@ -164,8 +163,7 @@ namespace JalneLia.DAL
             if (UpdateManger.Database != null && !error)
             {
                 var path = Path.GetDirectoryName("updates.db".ToUserDataFilename());
-                var options = Catalog.File;
-                new DirectoryInfo(path).DeleteAllFiles("*.db", options);
+                new DirectoryInfo(path).DeleteAllFiles("*.db", Catalog.File);
             }
         }
     }

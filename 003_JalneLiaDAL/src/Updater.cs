@@ -136,9 +136,9 @@ namespace JalneLia.DAL
                     // Propagation runs after _ParentNode is set, so each DownloadInfo sees its
                     // node already linked to its parent. Root nodes are never children here, so
                     // their DownloadInfos are not propagated.
-                    foreach (var i_dInfo in child.MetaData.DownloadInfos)
+                    foreach (var downloadInfo in child.MetaData.DownloadInfos)
                     {
-                        i_dInfo.PropagateProperties(child);
+                        downloadInfo.PropagateProperties(child);
                     }
                     
 

@@ -135,9 +135,9 @@ namespace JalneLia.DAL
                 {
                     await Task.Run(() =>
                     {
-                        AppPackageService _AppCatalog = new AppPackageService();
+                        AppPackageService appPackageService = new AppPackageService();
                         Logger.Trace(" Generating catalog");
-                        var catalog = _AppCatalog.Generate(CatalogManager.UpdateManger, i_AccessKeys);
+                        var catalog = appPackageService.Generate(CatalogManager.UpdateManger, i_AccessKeys);
                         Logger.Trace(" Checking for updates");
                         appCatalog = GetUpdates(catalog, i_AccessKeys);
                         Logger.Trace(" Check complete");
