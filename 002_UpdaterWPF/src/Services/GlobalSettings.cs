@@ -237,7 +237,7 @@ namespace Updater.WPF.Services
             // Toasts default to on only for Windows 10 and later.
             ShowToast = Settings.Get(() => ShowToast, IsWin10);
 
-            var offlineFolder = Settings.Get(() => OfflineCatalogFolder, (string)null);
+            var offlineFolder = Settings.Get(() => OfflineCatalogFolder, null);
             // An invalid saved folder is replaced with empty and saved, so the bad value is not
             // read again.
             if (!string.IsNullOrEmpty(offlineFolder) && !IsValidDirectoryPath(offlineFolder))

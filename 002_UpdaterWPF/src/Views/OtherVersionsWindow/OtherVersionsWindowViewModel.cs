@@ -75,12 +75,12 @@ namespace Updater.WPF.Views.OtherVersionsWindow
         /// </summary>
         public IRelayCommand<string> ShowWhatsNew => new RelayCommand<string>(DoShowWhatsNew);
 
-        private void DoShowWhatsNew(string i_Obj)
+        private void DoShowWhatsNew(string i_Url)
         {
             // Only strings recognized as URLs are opened, through the shell.
-            if (i_Obj.IsUrl())
+            if (i_Url.IsUrl())
             {
-                Process.Start(i_Obj);
+                Process.Start(i_Url);
             }
         }
 
@@ -109,12 +109,12 @@ namespace Updater.WPF.Views.OtherVersionsWindow
         /// <summary>
         ///     Called when a user clicks on an alternate version to install.
         /// </summary>
-        /// <param name="i_Obj">DownloadInfo object user selects.</param>
-        private void DoInstallAlternateVersionCommand(DownloadInfo i_Obj)
+        /// <param name="i_DownloadInfo">DownloadInfo object user selects.</param>
+        private void DoInstallAlternateVersionCommand(DownloadInfo i_DownloadInfo)
         {
             // The chosen download is stored on the selected package before closing, so the caller
             // receives the package together with its download.
-            Selected.DownloadInfo = i_Obj;
+            Selected.DownloadInfo = i_DownloadInfo;
             DoCloseCommand(Selected);
         }
 
@@ -122,10 +122,10 @@ namespace Updater.WPF.Views.OtherVersionsWindow
         ///     Called when the user clicks on the Alternate Version button or when the VerionDisplayControl is initialized.
         ///     Shows all the available versions that are Baseline versions. (If 1 non baseline is found, hides them all)
         /// </summary>
-        /// <param name="i_Obj"></param>
-        private void DoShowOtherDownloadsCommand(AppPackage i_Obj)
+        /// <param name="i_Package"></param>
+        private void DoShowOtherDownloadsCommand(AppPackage i_Package)
         {
-            Selected = i_Obj;
+            Selected = i_Package;
             // This is true only when every download is a baseline. An empty or missing list also gives true.
             AreAllBaseline = Selected.OtherDownloads?.Any(x => !x.IsaBaseLine) != true;
         }
@@ -133,16 +133,16 @@ namespace Updater.WPF.Views.OtherVersionsWindow
         /// <summary>
         ///     Close command that returns the downloadInfo associated with the window.
         /// </summary>
-        /// <param name="i_Obj"></param>
-        private void DoCloseCommand(AppPackage i_Obj)
+        /// <param name="i_Package"></param>
+        private void DoCloseCommand(AppPackage i_Package)
         {
-            Selected = i_Obj;
+            Selected = i_Package;
             // Selected is set before the window closes, because it carries the result of the
             // window.
             WindowService.CloseWindowWithResult(typeof (OtherVersionsWindow), true);
         }
 
-        private void OnUpdateSearch(string i_Str)
+        private void OnUpdateSearch(string i_SearchText)
         {
             if (Product == null)
             {
@@ -153,7 +153,7 @@ namespace Updater.WPF.Views.OtherVersionsWindow
             {
                 // The match is a case-insensitive substring test on the display name. An empty
                 // search shows every package.
-                if (i_Str.IsNullOrEmpty() || appPackage.DisplayName.ToLower().Contains(i_Str.ToLower()))
+                if (i_SearchText.IsNullOrEmpty() || appPackage.DisplayName.ToLower().Contains(i_SearchText.ToLower()))
                 {
                     appPackage.IsFiltered = false;
                 }

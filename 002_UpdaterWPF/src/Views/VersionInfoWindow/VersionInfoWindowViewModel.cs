@@ -153,11 +153,11 @@ namespace Updater.WPF.Views.VersionInfoWindow
         {
         }
 
-        private void DoCloseCommand(AppPackage i_Obj)
+        private void DoCloseCommand(AppPackage i_Package)
         {
             // Selected is set before closing so the caller reads the chosen package as the dialog
             // result.
-            Selected = i_Obj;
+            Selected = i_Package;
             WindowService.CloseWindowWithResult(typeof(VersionInfoWindow), true);
         }
 
