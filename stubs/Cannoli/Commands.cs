@@ -1,5 +1,5 @@
-// Stand-in for the Cannoli framework's MVVM commands (the library is not served; this is not it).
-// Delegate commands that are always executable; they need only ICommand, so both flavours hold them.
+// Stand-in for the Cannoli framework's MVVM commands (the library is not available here; this is not it).
+// Delegate commands that are always executable; they need only ICommand, so both target frameworks (net10.0 and net10.0-windows) hold them.
 using System;
 using System.Windows.Input;
 

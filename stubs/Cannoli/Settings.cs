@@ -1,4 +1,4 @@
-// Stand-in for the Cannoli framework's settings store (the library is not served; this is not it).
+// Stand-in for the Cannoli framework's settings store (the library is not available here; this is not it).
 // A process-wide key/value store kept as JSON in <LocalApplicationData>/<entry assembly>/UniversalSettings.json
 // (on Linux: $XDG_DATA_HOME or $HOME/.local/share), loaded on first use and written by Save().
 // Values are kept as invariant strings and converted to the requested type on read.

@@ -1,4 +1,4 @@
-// Stand-in for the product's catalog server (not served; this is not it): builds the catalog a client
+// Stand-in for the product's catalog server (not available here; this is not it): builds the catalog a client
 // refreshes from (the catalog JSON and the LiteDB node database) out of a JSON description.
 using System;
 using System.Collections.Generic;

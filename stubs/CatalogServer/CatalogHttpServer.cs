@@ -1,4 +1,4 @@
-// Stand-in for the product's catalog server (not served; this is not it): serves a catalog folder's files over HTTP.
+// Stand-in for the product's catalog server (not available here; this is not it): serves a catalog folder's files over HTTP.
 using System;
 using System.IO;
 using System.Net;

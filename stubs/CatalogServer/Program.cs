@@ -1,4 +1,4 @@
-// Stand-in for the product's catalog server (not served; this is not it).
+// Stand-in for the product's catalog server (not available here; this is not it).
 // Usage: CatalogServer <description.json> <port | offline> [output folder]
 // Builds the catalog into the output folder (default: a temp folder) and serves it on http://127.0.0.1:<port>/
 // until Ctrl+C; "offline" only builds it, for clients that refresh from the folder itself.

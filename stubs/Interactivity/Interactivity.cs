@@ -1,4 +1,4 @@
-// Stand-in for the Blend SDK interactivity/interactions assemblies (not served; this is not them).
+// Stand-in for the Blend SDK interactivity/interactions assemblies (not available here; this is not them).
 // Maps the two 2010 Blend XAML namespaces onto a small trigger/action set: Interaction.Triggers holds
 // triggers for an element; EventTrigger runs its actions when the element raises the named event;
 // ChangePropertyAction sets a property of a named element; GoToStateAction switches a visual state.

@@ -1,4 +1,4 @@
-// Stand-in for the Pri.LongPath package (not served): long-path wrappers that hand on to System.IO,
+// Stand-in for the Pri.LongPath package (not available here): long-path wrappers that hand on to System.IO,
 // which has no MAX_PATH limit on .NET 10. Only the members the project calls.
 namespace Pri.LongPath
 {

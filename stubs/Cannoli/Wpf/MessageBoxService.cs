@@ -1,4 +1,4 @@
-// Stand-in for the Cannoli framework's message box service (the library is not served; this is not it).
+// Stand-in for the Cannoli framework's message box service (the library is not available here; this is not it).
 // Shows an error dialog on the UI thread, whichever thread calls it.
 using System.Windows;
 using System.Windows.Threading;

@@ -1,4 +1,4 @@
-// Stand-in for the Cannoli framework's WPF view bases (the library is not served; this is not it).
+// Stand-in for the Cannoli framework's WPF view bases (the library is not available here; this is not it).
 // A view names its view model type; the base creates it (views always, windows when asked) as the
 // DataContext and calls IViewModel.Load/UnLoad on the DataContext as the view is loaded and goes away.
 using System;
